@@ -79,12 +79,12 @@ namespace BrigitteEnforcer.Tests
                 UnityEngine.Time.Frame(0.01f);
         }
 
-        static void Blocked(string effect, Vector3 at, GameObject of = null)
+        static void Blocked(string effect, Vector3 at)
         {
             var index = Enumerable.Range(0, EffectCatalog.effectCount)
                 .First(i => EffectCatalog.GetEffectDef((EffectIndex)i).prefab.name == effect);
             var data = new EffectData { origin = at };
-            data.SetNetworkedObjectReference(of ?? body);
+            data.SetNetworkedObjectReference(body);
             EffectManager.SpawnEffect((EffectIndex)index, data, true);
         }
 
