@@ -29,6 +29,7 @@ namespace BrigitteEnforcer
         const float FlashTime = 0.3f;
 
         Material field, cells, rippleMat;
+        Mesh panel;
         Renderer[] renderers;
         readonly List<(Transform t, Material m, float age)> ripples =
             new List<(Transform, Material, float)>();
@@ -62,7 +63,7 @@ namespace BrigitteEnforcer
             var go = new GameObject(name);
             var barrier = go.AddComponent<Barrier>();
             barrier.width = w; barrier.height = h; barrier.bulge = b;
-            var mesh = Panel(w, h, b);
+            var mesh = barrier.panel = Panel(w, h, b);
             barrier.field = FxMaterial("matBrigitteBarrier", fieldTex, 1.2f);
             barrier.cells = FxMaterial("matBrigitteBarrierCells", maskTex, CellsBoost);
             barrier.cells.EnableKeyword("USE_CLOUDS");
@@ -270,14 +271,15 @@ namespace BrigitteEnforcer
         }
 
         /// <summary>
-        /// Only the materials are freed; the ripple objects go away with their parent, and the
-        /// shared textures and meshes stay.
+        /// The materials and the panel mesh are freed; the ripple objects go away with their parent,
+        /// and the shared textures and ripple mesh stay.
         /// </summary>
         void OnDestroy()
         {
             if (field) Object.Destroy(field);
             if (cells) Object.Destroy(cells);
             if (rippleMat) Object.Destroy(rippleMat);
+            if (panel) Object.Destroy(panel);
             foreach (var (_, m, _) in ripples)
                 if (m) Object.Destroy(m);
         }

@@ -240,9 +240,11 @@ namespace BrigitteEnforcer.Tests
             model.SetActive(true);
             Assert.True(Shows);
             var barrier = Barrier;
+            var panel = barrier.transform.Find("Field").GetComponent<MeshFilter>().sharedMesh;
             skins.ApplySkin(0);
             UnityEngine.Time.Frame(0.01f);
             Assert.True(barrier == null);
+            Assert.True(panel == null);
             new JobTests();
             Raise();
             barrier = Barrier;
