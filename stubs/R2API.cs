@@ -34,7 +34,6 @@ namespace R2API
             name = info.Name,
             nameToken = info.NameToken,
             icon = info.Icon,
-            rootObject = info.RootObject,
             baseSkins = info.BaseSkins ?? new SkinDef[0],
             skinDefParams = new SkinDefParams
             {
@@ -42,8 +41,6 @@ namespace R2API
                 rendererInfos = info.RendererInfos,
                 meshReplacements = info.MeshReplacements,
                 gameObjectActivations = info.GameObjectActivations,
-                projectileGhostReplacements = info.ProjectileGhostReplacements,
-                minionSkinReplacements = info.MinionSkinReplacements,
             },
         };
 

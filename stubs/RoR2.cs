@@ -27,7 +27,6 @@ namespace RoR2
     {
         public string nameToken;
         public Sprite icon;
-        public GameObject rootObject;
         public SkinDef[] baseSkins = new SkinDef[0];
         public SkinDefParams skinDefParams;
 
@@ -53,8 +52,6 @@ namespace RoR2
         public CharacterModel.RendererInfo[] rendererInfos;
         public MeshReplacement[] meshReplacements;
         public GameObjectActivation[] gameObjectActivations;
-        public ProjectileGhostReplacement[] projectileGhostReplacements;
-        public MinionSkinReplacement[] minionSkinReplacements;
 
         public struct MeshReplacement
         {
@@ -227,7 +224,7 @@ namespace RoR2
             {
                 new SkinDef
                 {
-                    name = "skinEnforcer2Default", nameToken = "ENFORCER2_DEFAULT_SKIN_NAME", rootObject = model,
+                    name = "skinEnforcer2Default", nameToken = "ENFORCER2_DEFAULT_SKIN_NAME",
                     skinDefParams = new SkinDefParams
                     {
                         rendererInfos = infos.ToArray(),
