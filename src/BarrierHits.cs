@@ -13,7 +13,7 @@ namespace BrigitteEnforcer
         static EffectIndex blocked = EffectIndex.Invalid;
         static EffectIndex absorbed = EffectIndex.Invalid;
 
-        public static void Setup(HarmonyLib.Harmony harmony)
+        public static void Setup(Harmony harmony)
         {
             // Patches only the overload taking (EffectIndex, EffectData, bool); other overloads
             // are not watched.

@@ -4,8 +4,6 @@ using R2API;
 using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using Object = UnityEngine.Object;
-using MonoBehaviour = UnityEngine.MonoBehaviour;
 
 namespace BrigitteEnforcer
 {
@@ -34,7 +32,7 @@ namespace BrigitteEnforcer
             {
                 LanguageAPI.Add(SkinNameToken, "Brigitte");
                 AddSkin();
-                BarrierHits.Setup(new HarmonyLib.Harmony(PluginGUID));
+                BarrierHits.Setup(new Harmony(PluginGUID));
             }
             catch (Exception ex)
             {
