@@ -75,7 +75,7 @@ namespace BrigitteEnforcer
             barrier.cells.SetTexture("_Cloud2Tex", cellsTex);
             barrier.cells.SetTextureScale("_Cloud2Tex", new Vector2(w / 0.9f, h / 1f));
             barrier.cells.SetVector("_CutoffScroll", new Vector4(0.06f, 0.11f, -0.04f, 0));
-            barrier.cells.SetFloat("_AlphaBoost", CellsBoost);
+            barrier.cells.SetFloat("_AlphaBoost", CellsAlpha);
             barrier.rippleMat = FxMaterial("matBrigitteBarrierRipple", rippleTex, 2.2f);
             barrier.renderers = new[]
             {
@@ -311,7 +311,7 @@ namespace BrigitteEnforcer
             c.SetTexture("_Cloud2Tex", cellsTex);
             c.SetTextureScale("_Cloud2Tex", new Vector2(w * 2.06f / 1.4f, h * 1.82f / 1.5f));
             c.SetVector("_CutoffScroll", new Vector4(0.06f, 0.11f, -0.04f, 0));
-            c.SetFloat("_AlphaBoost", CellsBoost);
+            c.SetFloat("_AlphaBoost", CellsAlpha);
             filter.sharedMesh = mesh;
             target.sharedMaterials = new[] { g, c };
             return () =>
