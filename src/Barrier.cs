@@ -218,7 +218,7 @@ namespace BrigitteEnforcer
             // Ease-out of open: 0.5 open gives 0.75 eased.
             var eased = 1 - (1 - open) * (1 - open);
             foreach (var r in renderers)
-                r.enabled = open > 0.001f;
+                r.enabled = Visible;
             // Grows from a narrow strip (0.12 wide, 0.35 tall) to full size; depth stays 1 so the
             // bulge is never squashed.
             transform.localScale = new Vector3(Mathf.Lerp(0.12f, 1, eased), Mathf.Lerp(0.35f, 1, eased), 1);
