@@ -144,10 +144,10 @@ namespace BrigitteEnforcer
                     var u = c / (float)cols;
                     var v = r / (float)rows;
                     var x = (u - 0.5f) * w;
-                    var z = 2 * x / w;  // -1 left edge .. +1 right edge
-                    verts.Add(new Vector3(x, (v - 0.5f) * h, b * (1 - z * z)));
-                    // dz/dx = -2b z / (w/2); the normal tilts against that slope.
-                    normals.Add(new Vector3(4 * b * x / (w * w) * 2, 0, 1).normalized);
+                    var side = 2 * x / w;  // -1 left edge .. +1 right edge
+                    verts.Add(new Vector3(x, (v - 0.5f) * h, b * (1 - side * side)));
+                    // dz/dx = -2b side / (w/2) = -8b x / w^2; the normal tilts against that slope.
+                    normals.Add(new Vector3(8 * b * x / (w * w), 0, 1).normalized);
                     uvs.Add(new Vector2(u, v));
                 }
             for (var r = 0; r < rows; r++)
