@@ -300,28 +300,28 @@ namespace BrigitteEnforcer
             // Both submeshes use the same triangles, so the cell layer is drawn over the field on
             // the same surface.
             mesh.SetTriangles(mesh.GetTriangles(0), 1);
-            var g = FxMaterial("matBrigitteBarrierBig", fieldTex, 1.2f);
-            var c = FxMaterial("matBrigitteBarrierBigCells", maskTex, CellsBoost);
-            c.EnableKeyword("USE_CLOUDS");
-            c.SetFloat("_CloudsOn", 1);
-            c.SetTexture("_Cloud1Tex", cellsTex);
+            var fieldMat = FxMaterial("matBrigitteBarrierBig", fieldTex, 1.2f);
+            var cellsMat = FxMaterial("matBrigitteBarrierBigCells", maskTex, CellsBoost);
+            cellsMat.EnableKeyword("USE_CLOUDS");
+            cellsMat.SetFloat("_CloudsOn", 1);
+            cellsMat.SetTexture("_Cloud1Tex", cellsTex);
             // The extra 2.06 and 1.82 factors give a different cell density than Create uses for
             // the same size.
-            c.SetTextureScale("_Cloud1Tex", new Vector2(w * 2.06f / 0.6f, h * 1.82f / 0.7f));
-            c.SetTexture("_Cloud2Tex", cellsTex);
-            c.SetTextureScale("_Cloud2Tex", new Vector2(w * 2.06f / 1.4f, h * 1.82f / 1.5f));
-            c.SetVector("_CutoffScroll", new Vector4(0.06f, 0.11f, -0.04f, 0));
-            c.SetFloat("_AlphaBoost", CellsAlpha);
+            cellsMat.SetTextureScale("_Cloud1Tex", new Vector2(w * 2.06f / 0.6f, h * 1.82f / 0.7f));
+            cellsMat.SetTexture("_Cloud2Tex", cellsTex);
+            cellsMat.SetTextureScale("_Cloud2Tex", new Vector2(w * 2.06f / 1.4f, h * 1.82f / 1.5f));
+            cellsMat.SetVector("_CutoffScroll", new Vector4(0.06f, 0.11f, -0.04f, 0));
+            cellsMat.SetFloat("_AlphaBoost", CellsAlpha);
             filter.sharedMesh = mesh;
-            target.sharedMaterials = new[] { g, c };
+            target.sharedMaterials = new[] { fieldMat, cellsMat };
             return () =>
             {
                 // The renderer may already be gone when this runs, so each part is checked first.
                 if (filter) filter.sharedMesh = oldMesh;
                 if (target) target.sharedMaterials = oldMats;
                 Object.Destroy(mesh);
-                Object.Destroy(g);
-                Object.Destroy(c);
+                Object.Destroy(fieldMat);
+                Object.Destroy(cellsMat);
             };
         }
     }
